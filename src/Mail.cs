@@ -169,9 +169,9 @@ namespace CSharp_Mail
             {
                 string cExt = System.IO.Path.GetExtension(ImagesPath);
                 cExt = cExt.Replace(".", "");
-                if (cExt.Equals("jpeg"))
+                if (cExt.Equals("jpg"))
                 {
-                    cExt = "jpg";
+                    cExt = "jpeg";
                 }
                 LinkedResource lnkResource = new LinkedResource(ImagesPath, "image/" + cExt);
                 lnkResource.ContentId = ContentID;
@@ -223,6 +223,7 @@ namespace CSharp_Mail
         {
 			try
 			{
+                 this.Email.Dispose();
                  this.Email = new MailMessage();
                  this.smtp = null;
                  this.mailSent = false;
@@ -317,6 +318,7 @@ namespace CSharp_Mail
                 else
                 {
                     smtp.Send(this.Email);
+                    this.mailSent = true;
                 }
                 return 1;
             }
